@@ -1,0 +1,6 @@
+public sealed class DeviceAccessUnavailableException : Exception
+{
+    public DeviceAccessUnavailableException(string message) : base(message)
+    {
+    }
+}
