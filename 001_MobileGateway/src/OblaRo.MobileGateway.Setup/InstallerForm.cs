@@ -162,9 +162,9 @@ internal sealed class InstallerForm : Form
         _installationCode.Location = new Point(44, 315);
         _installationCode.Size = new Size(496, 30);
         _installationCode.CharacterCasing = CharacterCasing.Upper;
-        _installationCode.PlaceholderText = InstallerEngine.IsInstalled
+        new ToolTip().SetToolTip(_installationCode, InstallerEngine.IsInstalled
             ? "Leave blank to keep the current tunnel"
-            : "Paste the 24-character code from Gateway Administration";
+            : "Paste the 24-character code from Gateway Administration");
         _installationCode.Visible = !_uninstallMode;
         content.Controls.Add(_installationCode);
 
@@ -176,7 +176,7 @@ internal sealed class InstallerForm : Form
         };
         content.Controls.Add(hostnameLabel);
         _hostname.Location = new Point(44, 383); _hostname.Size = new Size(496, 30);
-        _hostname.PlaceholderText = "Included in the installation code";
+        new ToolTip().SetToolTip(_hostname, "Included in the installation code");
         _hostname.ReadOnly = !InstallerEngine.IsInstalled;
         _hostname.Text = InstallerEngine.ReadConfiguredHostname();
         _hostname.Visible = !_uninstallMode;
@@ -194,9 +194,9 @@ internal sealed class InstallerForm : Form
         content.Controls.Add(secretLabel);
         _siteSecret.Location = new Point(44, 449); _siteSecret.Size = new Size(496, 30);
         _siteSecret.UseSystemPasswordChar = true;
-        _siteSecret.PlaceholderText = InstallerEngine.IsInstalled
+        new ToolTip().SetToolTip(_siteSecret, InstallerEngine.IsInstalled
             ? "Leave blank to keep the current device approval"
-            : "Configured automatically by the installation code";
+            : "Configured automatically by the installation code");
         _siteSecret.ReadOnly = !InstallerEngine.IsInstalled;
         _siteSecret.Visible = !_uninstallMode;
         content.Controls.Add(_siteSecret);

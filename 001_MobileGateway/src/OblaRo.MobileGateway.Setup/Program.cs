@@ -74,7 +74,7 @@ internal static class Program
     {
         try
         {
-            var currentExecutable = Environment.ProcessPath ??
+            var currentExecutable = Application.ExecutablePath ??
                 throw new InvalidOperationException("Windows could not locate the Gateway uninstaller.");
             var worker = Path.Combine(
                 Path.GetTempPath(),

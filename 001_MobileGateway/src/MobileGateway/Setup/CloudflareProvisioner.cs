@@ -18,7 +18,7 @@ internal sealed record CloudflareProvisioningResult(
 
 internal sealed class CloudflareProvisioner
 {
-    private const string ApiBase = "https://api.cloudflare.com/client/v4/";
+    private static readonly string ApiBase = System.Configuration.ConfigurationManager.AppSettings["CloudflareApiBase"] ?? "https://api.cloudflare.com/client/v4/";
     private const string GatewayOrigin = "http://127.0.0.1:47841";
 
     internal CloudflareProvisioningResult Provision(string suppliedApiToken, string suppliedHostname, IProgress<InstallProgress>? progress)
