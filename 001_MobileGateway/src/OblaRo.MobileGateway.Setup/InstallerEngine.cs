@@ -42,7 +42,7 @@ internal sealed class InstallerEngine
     private static readonly string Connector = Path.Combine(InstallDirectory, "cloudflared.exe");
     private static readonly string InstalledSetup = Path.Combine(InstallDirectory, "OblaRo.MobileGateway.Setup.exe");
     private static readonly string SetupExecutable = typeof(InstallerEngine).Assembly.Location;
-    private static readonly string SetupDirectory = Path.GetDirectoryName(SetupExecutable)!;
+    private static readonly string SetupDirectory = AppContext.BaseDirectory;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     public static bool IsInstalled => File.Exists(InstalledSetup);
