@@ -100,20 +100,24 @@ public sealed class DeviceAccessTests : IAsyncLifetime
     [Fact]
     public async Task RegisterSetsTheDeviceCookieAndRefusesAnInvalidToken()
     {
-        var handle = await RegisterAsync();
+        var registered = await _browser.PostAsJsonAsync("/gateway/device/register", new { deviceToken = RawToken });
+        var handle = (await registered.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("handle").GetString()!;
         var invalid = await _browser.PostAsJsonAsync("/gateway/device/register", new { deviceToken = "short" });
 
         Assert.Equal("v2." + DeviceAccessService.HashDeviceToken(RawToken), handle[..67]);
+        Assert.Contains(registered.Headers.GetValues("Set-Cookie"), value => value.StartsWith("gp_mobile_device=" + handle));
         Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
-        Assert.Equal(handle, (await _browser.GetFromJsonAsync<JsonElement>("/gateway/device/identity")).GetProperty("deviceToken").GetString());
     }
 
     [Fact]
-    public async Task IdentityIsRefusedWithoutARegisteredDevice()
+    public async Task IdentityGivesTheRegisteredHandleBackToTheBrowser()
     {
-        var response = await _browser.GetAsync("/gateway/device/identity");
+        var unregistered = await _browser.GetAsync("/gateway/device/identity");
+        var handle = await RegisterAsync();
+        var identity = await _browser.GetFromJsonAsync<JsonElement>("/gateway/device/identity");
 
-        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, unregistered.StatusCode);
+        Assert.Equal(handle, identity.GetProperty("deviceToken").GetString());
     }
 
     [Fact]
