@@ -73,9 +73,9 @@ public sealed class InstallerJobsTests(StandIns standIns)
     {
         EnsureInstalled();
         var running = new InstallerEngine().VerifyStatus(null);
-        StandIns.Sc("stop", "OblaRoMobileGatewayTunnel");
+        InstallerEngine.Sc("stop", "OblaRoMobileGatewayTunnel");
         var tunnelStopped = new InstallerEngine().VerifyStatus(null);
-        StandIns.Sc("start", "OblaRoMobileGatewayTunnel");
+        InstallerEngine.Sc("start", "OblaRoMobileGatewayTunnel");
 
         Assert.True(running.ServiceRunning && running.GatewayResponding && running.ProductEdgeReady && running.TunnelConnected);
         Assert.Equal(InstallerEngine.ReadConfiguredHostname(), running.PublicAddress);
@@ -100,7 +100,7 @@ public sealed class InstallerJobsTests(StandIns standIns)
         EnsureInstalled();
         var token = TunnelToken();
         var hostname = InstallerEngine.ReadConfiguredHostname();
-        StandIns.Sc("stop", "OblaRoMobileGateway");
+        InstallerEngine.Sc("stop", "OblaRoMobileGateway");
 
         Assert.Equal(0, RunSetup("--update"));
         Assert.Equal(token, TunnelToken());
@@ -115,8 +115,8 @@ public sealed class InstallerJobsTests(StandIns standIns)
 
         _engine.Uninstall(false, null);
         Assert.False(InstallerEngine.IsInstalled);
-        Assert.Contains("FAILED 1060", StandIns.Sc("query", "OblaRoMobileGateway").Output);
-        Assert.Contains("FAILED 1060", StandIns.Sc("query", "OblaRoMobileGatewayTunnel").Output);
+        Assert.Contains("FAILED 1060", InstallerEngine.Sc("query", "OblaRoMobileGateway").Output);
+        Assert.Contains("FAILED 1060", InstallerEngine.Sc("query", "OblaRoMobileGatewayTunnel").Output);
         Assert.Equal(new[] { "appsettings.json", "tunnel-token.protected" },
             Directory.GetFiles(InstallDirectory, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(name => name));
 

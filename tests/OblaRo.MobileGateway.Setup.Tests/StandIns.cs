@@ -30,14 +30,6 @@ public sealed class StandIns : IDisposable
 
     public string NextInstallationCode() => _installationCodes.Dequeue();
 
-    public static (int ExitCode, string Output) Sc(params string[] arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo("sc.exe", string.Join(" ", arguments)) { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output);
-    }
-
     private void Start(string stub, int port)
     {
         _servers.Add(Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Stubs, stub, "server.py")}\" {port}") { UseShellExecute = false })!);

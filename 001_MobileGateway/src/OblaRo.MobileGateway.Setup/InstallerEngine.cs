@@ -217,7 +217,7 @@ internal sealed class InstallerEngine
 
     private static bool IsRunning(string name) => Sc("query", name).Output.Contains("RUNNING");
 
-    private static (int ExitCode, string Output) Sc(params string[] arguments)
+    internal static (int ExitCode, string Output) Sc(params string[] arguments)
     {
         using var process = Process.Start(new ProcessStartInfo("sc.exe", string.Join(" ", arguments.Select(Quote)))
         {
