@@ -212,7 +212,7 @@ public sealed class DeviceAccessGate
         var userAgent = context.Request.Headers.UserAgent.ToString();
         if (userAgent.Length > 512) userAgent = userAgent[..512];
         var device = DeviceAccessService.DescribeDevice(userAgent);
-        return await _access.RequestAsync(deviceHash, device.Item1, device.Item2, userAgent, cancellationToken);
+        return await _access.RequestAsync(deviceHash, device.DeviceName, device.Platform, userAgent, cancellationToken);
     }
 
     private static void WriteCookie(HttpContext context, string name, string value, TimeSpan lifetime)
