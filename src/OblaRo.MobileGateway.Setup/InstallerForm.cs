@@ -104,8 +104,8 @@ internal sealed class InstallerForm : Form
         _title.Location = new Point(42, 32);
         content.Controls.Add(_title);
 
-        var version = System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var version = Assembly.GetExecutingAssembly()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         content.Controls.Add(new Label
         {
             Text = string.IsNullOrWhiteSpace(version) ? "" : "Version " + version.Split('+')[0],
