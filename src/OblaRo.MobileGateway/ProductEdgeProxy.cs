@@ -114,8 +114,8 @@ public sealed class ProductEdgeProxy
             }
         }
 
-        // Telefon wysyła własny Origin. Lokalny edge musi widzieć Origin kasy,
-        // inaczej odrzuci żądanie na własnym adresie.
+        // The phone sends its own Origin. The local edge must see the till's Origin,
+        // or it rejects the request on its own address.
         if (context.Request.Headers.ContainsKey("Origin"))
         {
             request.Headers.TryAddWithoutValidation(
